@@ -20,7 +20,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Rendering;
 using TMPro;
 using Object = UnityEngine.Object;
 

@@ -1,89 +1,112 @@
 /*
- * Toggles inventory slot locks from two inputs. Poll checks a configured extra mouse button over
- * the hovered player-grid slot, and the OnSelectedItem prefix catches a normal slot click made
- * while a modifier key is held. Both skip slots that ModCompat reports as special, and both pass
- * the position to SlotLocks.Toggle.
+ * Tracks locked inventory positions per character, packing each position into one long key. The
+ * set is parsed from the player's customData once per player and cached. Toggle edits that cached
+ * set in place and writes it straight back.
  */
-using System.Reflection;
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
+using System;
+using System.Collections.Generic;
 
 namespace PelveZa
 {
-    internal static class SlotLockInput
+    // Per-character locked player-inventory slots. Stored on the Player's customData
+    // so it travels with that character's save.
+    internal static class SlotLocks
     {
-        /// <summary>
-        /// Resolved once by reflection. It is null if the method isn't found, and Poll then does
-        /// nothing.
-        /// </summary>
-        private static readonly MethodInfo GetHoveredElement
-            = AccessTools.Method(typeof(InventoryGrid), "GetHoveredElement");
+        private const string DataKey = "PelveZa.LockedSlots";
+        private static HashSet<long> _cached = new HashSet<long>();
+        private static Player _cachedPlayer;
 
-        /// <summary>
-        /// While the inventory is open, a press of the configured mouse button
-        /// over a player inventory slot locks or unlocks that slot.
-        /// </summary>
-        public static void Poll(Player player)
+        public static long Key(Vector2i pos)
         {
-            if (!TorviRexPlugin.SlotLockEnabled.Value) return;
-
-            int button;
-            switch (TorviRexPlugin.SlotLockClick.Value)
-            {
-                // These are Unity mouse button numbers: 2 is the middle button, 3 and 4 are the
-                // side buttons. Any other setting leaves Poll idle.
-                case LockClick.MiddleClick: button = 2; break;
-                case LockClick.Mouse4: button = 3; break;
-                case LockClick.Mouse5: button = 4; break;
-                default: return;
-            }
-            if (!InventoryGui.IsVisible()) return;
-            // True only on the frame of the press, so holding the button toggles just once.
-            if (!ZInput.GetMouseButtonDown(button)) return;
-
-            InventoryGui gui = InventoryGui.instance;
-            if (gui == null || gui.m_playerGrid == null || GetHoveredElement == null) return;
-            // Only the player grid is asked, so container slots are never locked this way.
-            InventoryElement element = GetHoveredElement.Invoke(gui.m_playerGrid, null) as InventoryElement;
-            if (element == null) return;
-            if (ModCompat.IsSpecialSlot(element.Position)) return;
-
-            SlotLocks.Toggle(player, element.Position);
+            // x fills the high 32 bits and y the low 32, with the uint cast stopping a negative y
+            // from sign-extending over x; (2, 3) becomes 0x0000000200000003.
+            return ((long)pos.x << 32) | (uint)pos.y;
         }
-    }
 
-    [HarmonyPatch(typeof(InventoryGui), "OnSelectedItem")]
-    internal static class InventoryGui_OnSelectedItem_Patch
-    {
-        /// <summary>
-        /// A field accessor for the item currently being dragged.
-        /// </summary>
-        private static readonly AccessTools.FieldRef<InventoryGui, ItemDrop.ItemData> GuiDragItem
-            = AccessTools.FieldRefAccess<InventoryGui, ItemDrop.ItemData>("m_dragItem");
-
-        /// <summary>
-        /// Clicking a player inventory slot while holding the slot-lock modifier
-        /// toggles its lock instead of picking its item up.
-        /// </summary>
-        private static bool Prefix(InventoryGui __instance, InventoryGrid grid, Vector2i pos)
+        public static HashSet<long> GetLocks(Player player)
         {
-            if (!TorviRexPlugin.ModEnabled.Value || !TorviRexPlugin.SlotLockEnabled.Value) return true;
-            if (grid == null || grid != __instance.m_playerGrid) return true;
-            // While an item is being dragged, the click goes to the original handler so the drop
-            // still happens.
-            if (GuiDragItem(__instance) != null) return true;
-            // KeyCode.None turns the modifier-click path off entirely.
-            if (TorviRexPlugin.SlotLockModifier.Value == KeyCode.None) return true;
-            if (!ZInput.GetKey(TorviRexPlugin.SlotLockModifier.Value, false)) return true;
-            if (ModCompat.IsSpecialSlot(pos)) return true;
+            if (player == null)
+            {
+                return new HashSet<long>();
+            }
 
-            Player player = Player.m_localPlayer;
-            if (player == null) return true;
+            // Switching characters reloads from the new player's data; the same player reuses the
+            // cache.
+            if (player != _cachedPlayer)
+            {
+                _cachedPlayer = player;
+                _cached = Load(player);
+            }
 
-            SlotLocks.Toggle(player, pos);
-            // Returning false makes Harmony skip the original method for this click.
-            return false;
+            return _cached;
+        }
+
+        public static bool IsLocked(Player player, Vector2i pos)
+        {
+            return GetLocks(player).Contains(Key(pos));
+        }
+
+        public static void Toggle(Player player, Vector2i pos)
+        {
+            HashSet<long> locks = GetLocks(player);
+            long key = Key(pos);
+            if (!locks.Remove(key))
+            {
+                locks.Add(key);
+            }
+
+            Save(player, locks);
+        }
+
+        private static HashSet<long> Load(Player player)
+        {
+            HashSet<long> set = new HashSet<long>();
+            if (player.m_customData == null || !player.m_customData.TryGetValue(DataKey, out string raw) || string.IsNullOrEmpty(raw))
+            {
+                return set;
+            }
+
+            string[] parts = raw.Split(';');
+            foreach (string part in parts)
+            {
+                string[] xy = part.Split(',');
+                // Stored as "x,y" pairs joined by ';'; entries that do not parse to exactly two
+                // integers are skipped.
+                if (xy.Length == 2 && int.TryParse(xy[0], out int x) && int.TryParse(xy[1], out int y))
+                {
+                    set.Add(Key(new Vector2i(x, y)));
+                }
+            }
+
+            return set;
+        }
+
+        private static void Save(Player player, HashSet<long> locks)
+        {
+            if (player.m_customData == null)
+            {
+                return;
+            }
+
+            List<string> parts = new List<string>();
+            foreach (long key in locks)
+            {
+                int x = (int)(key >> 32);
+                // Reverses Key: the shift recovers x, and masking then casting to int restores y,
+                // negatives included.
+                int y = (int)(key & 0xFFFFFFFFL);
+                parts.Add(x + "," + y);
+            }
+
+            if (parts.Count == 0)
+            {
+                // An empty set drops the entry rather than storing an empty string.
+                player.m_customData.Remove(DataKey);
+            }
+            else
+            {
+                player.m_customData[DataKey] = string.Join(";", parts.ToArray());
+            }
         }
     }
 }

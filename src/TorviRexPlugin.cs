@@ -29,7 +29,7 @@ namespace PelveZa
     public class TorviRexPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also used as the Harmony instance id, so changing it changes which patches UnpatchSelf
+        /// Also used as the Harmony instance id, so changing it changes which patches UnpatchAll
         /// removes in OnDestroy and what other plugins see in the loaded-plugin list.
         /// </summary>
         public const string PluginGuid = "jdoe.valheim.pelveza";
@@ -1010,7 +1010,7 @@ namespace PelveZa
         }
 
         /// <summary>
-        /// Both fields are null-checked because Awake may not have reached them. UnpatchSelf
+        /// Both fields are null-checked because Awake may not have reached them. UnpatchAll(Id)
         /// removes only patches registered under this plugin's Harmony id and leaves other plugins'
         /// patches in place.
         /// </summary>
@@ -1023,7 +1023,7 @@ namespace PelveZa
             }
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
             }
         }
 
