@@ -254,14 +254,15 @@ public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
     private TextReceiver m_receiver;
+    private bool m_visible;
     public string m_topic;
     public int m_charLimit;
     private void Awake() => instance = this;
-    public static bool IsVisible() => instance != null && instance.m_receiver != null;
+    public static bool IsVisible() => instance != null && instance.m_visible;
 
     public void RequestText(TextReceiver sender, string topic, int charLimit)
     {
-        m_receiver = sender; m_topic = topic; m_charLimit = charLimit;
+        m_receiver = sender; m_topic = topic; m_charLimit = charLimit; m_visible = true;
     }
 
     /// <summary>Host side: the player types text into the open prompt and confirms.</summary>
@@ -269,6 +270,7 @@ public class TextInput : MonoBehaviour
     {
         TextReceiver r = m_receiver;
         m_receiver = null;
+        m_visible = false;
         r?.SetText(text.Length > m_charLimit ? text.Substring(0, m_charLimit) : text);
     }
 }
