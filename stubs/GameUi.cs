@@ -92,6 +92,14 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    /// <summary>While open, the grids are brought up to date every frame.</summary>
+    private void Update()
+    {
+        if (!m_visible) return;
+        m_playerGrid.UpdateGui(Player.m_localPlayer, m_dragItem);
+        m_containerGrid.UpdateGui(Player.m_localPlayer, m_dragItem);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
