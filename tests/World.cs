@@ -59,10 +59,10 @@ namespace PelveZa.Tests
         protected static ItemDrop.ItemData Item(string name, int stack, int maxStack = 50, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
             => new ItemDrop.ItemData { m_stack = stack, m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_maxStackSize = maxStack, m_itemType = type } };
 
-        protected static ItemDrop Prefab(string name)
+        protected static ItemDrop Prefab(string name, string itemName = null)
         {
             ItemDrop drop = new GameObject(name).AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_name = itemName ?? name;
             drop.m_itemData.m_shared.m_maxStackSize = 50;
             drop.gameObject.SetActive(false);
             return drop;
