@@ -286,7 +286,16 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo = new ZDO();
     /// <summary>Host side: whether this process owns the object.</summary>
     public bool m_owner = true;
-    private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
+    private Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
+
+    /// <summary>A copy is a new network object: its own ZDO and handlers.</summary>
+    internal override object Clone()
+    {
+        var copy = (ZNetView)base.Clone();
+        copy.m_zdo = new ZDO();
+        copy.m_functions = new Dictionary<string, Delegate>();
+        return copy;
+    }
 
     public bool IsValid() => m_zdo != null && !m_destroyed;
     public bool IsOwner() => m_owner;

@@ -308,7 +308,10 @@ public class Ship : MonoBehaviour
     public GameObject m_sailObject;
     internal Humanoid m_controller;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { }
+    private void Awake()
+    {
+        if (GetComponent<ZNetView>() == null) gameObject.AddComponent<ZNetView>();
+    }
     private bool HaveControllingPlayer() => m_controller != null;
 }
 

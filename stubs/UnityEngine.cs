@@ -140,7 +140,7 @@ namespace UnityEngine
             foreach (Transform child in transform.m_children.ToList())
                 child.gameObject.Clone(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, false);
-            foreach (MonoBehaviour mb in copy.m_components.OfType<MonoBehaviour>()) Engine.Send(mb, "Awake");
+            foreach (MonoBehaviour mb in copy.m_components.OfType<MonoBehaviour>().ToList()) Engine.Send(mb, "Awake");
             return copy;
         }
 

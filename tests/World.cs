@@ -90,7 +90,7 @@ namespace PelveZa.Tests
             Engine.Frame();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (Plugin != null) UnityEngine.Object.Destroy(Plugin.gameObject);
             Engine.Reset();
