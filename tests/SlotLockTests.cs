@@ -61,6 +61,24 @@ namespace PelveZa.Tests
         }
 
         [Fact]
+        public void ACellAnotherModReservesIsNeverLocked()
+        {
+            Open();
+            var belt = Me.GetInventory().AddItem(Item("Belt", 1, 1), 6, 3);
+            EquipmentAndQuickSlots.API.Reserved = (6, 3);
+            try
+            {
+                ClickMouse(2, new Vector2i(6, 3));
+                TorviRexPlugin.SlotLockModifier.Value = KeyCode.LeftControl;
+                UnityEngine.Input.Press(KeyCode.LeftControl);
+                _gui.Click(_gui.m_playerGrid, new Vector2i(6, 3));
+                Assert.False(Me.m_customData.ContainsKey(DataKey));
+                Assert.Same(belt, DragItem());
+            }
+            finally { EquipmentAndQuickSlots.API.Reserved = null; }
+        }
+
+        [Fact]
         public void ModifierClickTogglesInsteadOfPickingUp()
         {
             Open();
