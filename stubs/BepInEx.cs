@@ -140,9 +140,10 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        private Dictionary<string, string> _saved;
         private bool _loading;
 
-        public ConfigFile(string path) { ConfigFilePath = path; }
+        public ConfigFile(string path) { ConfigFilePath = path; _saved = ReadFile(); }
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
@@ -154,7 +155,7 @@ namespace BepInEx.Configuration
             entry.Value = defaultValue;
             _entries.Add(entry);
             entry.File = this;
-            if (ReadFile().TryGetValue(section + "\n" + key, out string saved))
+            if (_saved.TryGetValue(section + "\n" + key, out string saved))
                 Load(entry, saved);
             Save();
             return entry;
@@ -162,9 +163,9 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
-            Dictionary<string, string> values = ReadFile();
+            _saved = ReadFile();
             foreach (ConfigEntryBase entry in _entries)
-                if (values.TryGetValue(entry.Section + "\n" + entry.Key, out string saved))
+                if (_saved.TryGetValue(entry.Section + "\n" + entry.Key, out string saved))
                     Load(entry, saved);
         }
 

@@ -39,6 +39,10 @@ namespace PelveZa.Tests
             Assert.Equal(25f, TorviRexPlugin.Radius.Value);
             Edit("Radius = 200");
             Assert.Equal(50f, TorviRexPlugin.Radius.Value);
+
+            Object.Destroy(Plugin.gameObject);
+            Load();
+            Assert.Equal(50f, TorviRexPlugin.Radius.Value);
         }
 
         private void Edit(string line)
