@@ -46,7 +46,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {
             if (original is GameObject go) return (T)(Object)go.Clone(parent);
-            if (original is Component c) return (T)(Object)c.gameObject.Clone(parent).GetComponent(c.GetType());
             return Instantiate(original);
         }
 
@@ -69,7 +68,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -103,8 +101,7 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => m_components.FirstOrDefault(c => !c.m_destroyed && t.IsInstanceOfType(c));
+        public T GetComponent<T>() => GetComponents<T>().FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
