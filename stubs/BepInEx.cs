@@ -100,6 +100,7 @@ namespace BepInEx.Configuration
                 return ((int)Math.Round(c.r * 255)).ToString("X2") + ((int)Math.Round(c.g * 255)).ToString("X2")
                      + ((int)Math.Round(c.b * 255)).ToString("X2") + ((int)Math.Round(c.a * 255)).ToString("X2");
             if (v is bool b) return b ? "true" : "false";
+            if (v is string str) return Escape(str);
             return Convert.ToString(v, CultureInfo.InvariantCulture);
         }
 
@@ -107,7 +108,7 @@ namespace BepInEx.Configuration
         {
             Type t = SettingType;
             object v;
-            if (t == typeof(string)) v = text;
+            if (t == typeof(string)) v = Unescape(text);
             else if (t.IsEnum) v = Enum.Parse(t, text, true);
             else if (t == typeof(Color))
             {
@@ -117,6 +118,31 @@ namespace BepInEx.Configuration
             }
             else v = Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
             BoxedValue = v;
+        }
+
+        // Strings are written on one line: a backslash and the control characters below become escapes.
+        private const string Plain = "\\\0\a\b\t\n\v\f\r", Escaped = "\\0abtnvfr";
+
+        private static string Escape(string text)
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (char c in text)
+            {
+                int i = Plain.IndexOf(c);
+                if (i < 0) sb.Append(c); else sb.Append('\\').Append(Escaped[i]);
+            }
+            return sb.ToString();
+        }
+
+        private static string Unescape(string text)
+        {
+            var sb = new System.Text.StringBuilder();
+            for (int i = 0; i < text.Length; i++)
+            {
+                int k = text[i] == '\\' && i + 1 < text.Length ? Escaped.IndexOf(text[i + 1]) : -1;
+                if (k < 0) sb.Append(text[i]); else { sb.Append(Plain[k]); i++; }
+            }
+            return sb.ToString();
         }
     }
 

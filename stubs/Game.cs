@@ -244,13 +244,14 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>CanBuild: carries enough of each. IsKnown and CanAlmostBuild: carries some of each.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         foreach (Piece.Requirement r in piece.m_resources)
         {
             if (r.m_resItem == null) continue;
-            if (mode == RequirementMode.IsKnown ? !m_inventory.HaveItem(NameOf(r)) : m_inventory.CountItems(NameOf(r), -1, true) < r.GetAmount(0))
+            if (mode != RequirementMode.CanBuild ? !m_inventory.HaveItem(NameOf(r)) : m_inventory.CountItems(NameOf(r), -1, true) < r.GetAmount(0))
                 return false;
         }
         return true;

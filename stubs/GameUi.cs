@@ -264,6 +264,8 @@ public class TextInput : MonoBehaviour
     private TextReceiver m_receiver;
     private bool m_visible;
     public string m_topic;
+    /// <summary>Host side: the text the prompt opened with, for the player to edit.</summary>
+    public string m_text;
     public int m_charLimit;
     private void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
@@ -271,6 +273,7 @@ public class TextInput : MonoBehaviour
     public void RequestText(TextReceiver sender, string topic, int charLimit)
     {
         m_receiver = sender; m_topic = topic; m_charLimit = charLimit; m_visible = true;
+        m_text = sender?.GetText();
     }
 
     /// <summary>Host side: the player types text into the open prompt and confirms.</summary>

@@ -70,6 +70,16 @@ namespace PelveZa.Tests
         }
 
         [Fact]
+        public void TheTwoLineFormatSurvivesAReloadOfTheFile()
+        {
+            Scene();
+            TorviRexPlugin.StockDisplay.Value = StockDisplayMode.LineBelowSlot;
+            EditConfig("StorageRadius", "10");
+            Setup(4);
+            Assert.Equal("6 total\n<size=80%>2 bag | 4 box</size>", Line.text);
+        }
+
+        [Fact]
         public void CountsAreRescannedAfterRefreshSecondsOrAtOnceAfterADeposit()
         {
             Scene();
@@ -118,7 +128,7 @@ namespace PelveZa.Tests
         }
 
         [Fact]
-        public void DiscoverAndIsKnownChecksStayTheGamesOwn()
+        public void BuildChecksCountChestsWhileDiscoverAndIsKnownStayTheGamesOwn()
         {
             Scene();
             var piece = new GameObject("piece").AddComponent<Piece>();
@@ -129,7 +139,11 @@ namespace PelveZa.Tests
             Assert.False(Me.HaveRequirementItems(_recipe, true, 1));
             Assert.False(Me.HaveRequirements(piece, Player.RequirementMode.IsKnown));
             Assert.True(Me.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+            piece.m_resources[0].m_amount = 5; // some of each is enough to almost build
+            Assert.True(Me.HaveRequirements(piece, Player.RequirementMode.CanAlmostBuild));
             TorviRexPlugin.CraftAllowBuilding.Value = false;
+            Assert.False(Me.HaveRequirements(piece, Player.RequirementMode.CanAlmostBuild));
+            piece.m_resources[0].m_amount = 1;
             Assert.False(Me.HaveRequirements(piece, Player.RequirementMode.CanBuild));
         }
 

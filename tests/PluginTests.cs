@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
@@ -31,30 +30,22 @@ namespace PelveZa.Tests
             Plugin = null;
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(TorviRexPlugin.PluginGuid));
         }
-            [Fact]
+        [Fact]
         public void EditingTheFileIsReloadedHalfASecondAfterTheLastChangeAndClamped()
         {
             Load();
-            Edit("Radius = 25");
-            Assert.Equal(25f, TorviRexPlugin.Radius.Value);
-            Edit("Radius = 200");
+            EditConfig("Radius", "25");
+            Frames(3, 0.125f);
+            Assert.Equal(10f, TorviRexPlugin.Radius.Value);
+            EditConfig("Radius", "200");
+            Frames(3, 0.125f); // 0.75 s after the first change, 0.375 s after the last
+            Assert.Equal(10f, TorviRexPlugin.Radius.Value);
+            Engine.Frame(0.125f);
             Assert.Equal(50f, TorviRexPlugin.Radius.Value);
 
             Object.Destroy(Plugin.gameObject);
             Load();
             Assert.Equal(50f, TorviRexPlugin.Radius.Value);
-        }
-
-        private void Edit(string line)
-        {
-            string[] lines = File.ReadAllLines(ConfigPath);
-            File.WriteAllLines(ConfigPath, lines.Select(l => l.StartsWith("Radius = ") ? line : l));
-            float before = TorviRexPlugin.Radius.Value;
-            for (int i = 0; i < 100 && TorviRexPlugin.Radius.Value == before; i++)
-            {
-                Thread.Sleep(20);
-                Engine.Frame(0.1f);
-            }
         }
 
         [Theory]

@@ -205,6 +205,9 @@ namespace PelveZa.Tests
             Assert.Equal(("Ship name", 40), (Prompt.m_topic, Prompt.m_charLimit));
             Prompt.Answer("Wave");
             Assert.Equal("Wave", Zdo(ship).GetString("TorviRex_ShipName"));
+            Assert.True(Use(ship, alt: true));
+            Assert.Equal("Wave", Prompt.m_text);
+            Prompt.Answer("Wave");
 
             string hover = ship.GetComponent<Hoverable>().GetHoverText();
             Assert.StartsWith("<b>Wave</b>\n", hover);

@@ -1,6 +1,8 @@
 // Test helper: a fresh scene per test, the plug-in loaded as the loader does, and small builders.
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using PelveZa;
@@ -43,6 +45,14 @@ namespace PelveZa.Tests
         }
 
         protected string ConfigPath => Path.Combine(BaseUnityPlugin.ConfigRoot, TorviRexPlugin.PluginGuid + ".cfg");
+
+        /// <summary>The player's part: a setting edited in the .cfg file (under every section that has the key), then the frame that sees the change.</summary>
+        protected void EditConfig(string key, string value)
+        {
+            File.WriteAllLines(ConfigPath, File.ReadAllLines(ConfigPath).Select(l => l.StartsWith(key + " = ") ? key + " = " + value : l));
+            Thread.Sleep(500); // the file watcher reports off the main thread
+            Engine.Frame(0f);
+        }
 
         protected Player MakePlayer(Vector3 at = default, long id = 1, string name = "Ragnar")
         {
