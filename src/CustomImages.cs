@@ -207,7 +207,8 @@ namespace PelveZa
                 if (!Allowed(url))
                     url = "";
 
-                if (url == _wantedUrl)
+                // A link that failed is asked for again: ImageCache decides when to refetch it.
+                if (url == _wantedUrl && url == _shownUrl)
                     return;
                 _wantedUrl = url;
 

@@ -148,6 +148,13 @@ namespace PelveZa.Tests
             Ship third = MakeShip(new Vector3(5, 0, 0));
             Zdo(third).Set("GORKO_Lives", Server.Url("page"));
             Assert.True(Until(() => Server.Count("page") == 2));
+
+            // Ships that already tried the link ask again once the minute is over, and at once when it is entered again.
+            Wait(61f);
+            Assert.True(Until(() => Server.Count("page") == 3));
+            Use(ship);
+            Prompt.Answer(Server.Url("page"));
+            Assert.True(Until(() => Server.Count("page") == 4));
         }
 
         [Fact]
