@@ -132,7 +132,7 @@ namespace PelveZa
                 // With names turned off, every caller sees an empty name. This hides hover names
                 // and world tags without touching the stored value.
                 if (!TorviRexPlugin.ShipNamesEnabled.Value) return "";
-                return ShipData.Get(NView, "TorviRex_ShipName");
+                return ShipData.Get(NView, ShipData.ShipNameKey);
             }
         }
 
@@ -187,10 +187,10 @@ namespace PelveZa
                 if (!TorviRexPlugin.ShipNamesEnabled.Value || TextInput.instance == null) return false;
                 // The getter lambda reads the stored name and the setter lambda writes the entered
                 // text through ShipData. Input is capped at 40 characters.
-                TextInput.instance.RequestText(new TextCallback(() => ShipData.Get(NView, "TorviRex_ShipName"), (string text) =>
+                TextInput.instance.RequestText(new TextCallback(() => ShipData.Get(NView, ShipData.ShipNameKey), (string text) =>
                 {
-                    ShipData.Set(NView, _ship, "TorviRex_ShipName", text);
-                }), "Ship name", 40);
+                    ShipData.Set(NView, _ship, ShipData.ShipNameKey, text);
+                }), "Ship name", ShipData.NameCharLimit);
                 return true;
             }
 
@@ -215,9 +215,9 @@ namespace PelveZa
             // ImageCache is told first, then the URL is written under GORKO_Lives. The setter's
             // name is written only when a local player exists.
             ImageCache.NoteLocallySet(url);
-            ShipData.Set(NView, _ship, "GORKO_Lives", url);
+            ShipData.Set(NView, _ship, ShipData.ImageUrlKey, url);
             if (Player.m_localPlayer != null)
-                ShipData.Set(NView, _ship, "TorviRex_ImageBy", Player.m_localPlayer.GetPlayerName());
+                ShipData.Set(NView, _ship, ShipData.ImageByKey, Player.m_localPlayer.GetPlayerName());
         }
     }
 }

@@ -68,7 +68,7 @@ namespace PelveZa
 
                 // The write is skipped when the ship already stores this exact URL, so steering
                 // again doesn't rewrite the value or the setter's name.
-                if (ShipData.Get(ship.GetComponent<ZNetView>(), "GORKO_Lives") == fav) return;
+                if (ShipData.Get(ship.GetComponent<ZNetView>(), ShipData.ImageUrlKey) == fav) return;
                 custom.SetSailUrl(fav);
             }
             catch (Exception ex)
