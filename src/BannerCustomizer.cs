@@ -63,7 +63,7 @@ namespace PelveZa
             }
         }
 
-        protected override void OnImageApplied(UnityEngine.Renderer r)
+        protected override void OnImageApplied(Renderer r)
         {
             // Renderer.material gives this renderer its own material instance, so tiling changes
             // don't reach other banners that share the material.
@@ -109,7 +109,7 @@ namespace PelveZa
             if (_customMesh != null) _meshFilter.sharedMesh = _customMesh;
         }
 
-        protected override void OnImageRestored(UnityEngine.Renderer r)
+        protected override void OnImageRestored(Renderer r)
         {
             RestoreMesh();
             // Tiling is restored only if it was captured, so a banner that never got an image
@@ -253,9 +253,9 @@ namespace PelveZa
             TorviRexPlugin.Log("Custom banner image: " + what + ".");
         }
 
-        protected override UnityEngine.Renderer FindRenderer()
+        protected override Renderer FindRenderer()
         {
-            UnityEngine.Renderer first = null;
+            Renderer first = null;
             foreach (MeshRenderer mr in GetComponentsInChildren<MeshRenderer>(true))
             {
                 // A child named default wins at once. Otherwise the first MeshRenderer found is
@@ -286,7 +286,7 @@ namespace PelveZa
             return 0f;
         }
 
-        public new bool Interact(Humanoid user, bool hold, bool alt)
+        public bool Interact(Humanoid user, bool hold, bool alt)
         {
             if (hold) return false;
             if (!TorviRexPlugin.ModEnabled.Value) return false;

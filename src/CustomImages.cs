@@ -158,9 +158,9 @@ namespace PelveZa
         /// Every surface that should carry the image. By default just the one
         /// <see cref="FindRenderer"/> returns.
         /// </summary>
-        protected virtual System.Collections.Generic.List<Renderer> FindRenderers()
+        protected virtual List<Renderer> FindRenderers()
         {
-            var found = new System.Collections.Generic.List<Renderer>();
+            var found = new List<Renderer>();
             Renderer primary = FindRenderer();
             if (primary != null)
                 found.Add(primary);
@@ -267,7 +267,7 @@ namespace PelveZa
         /// Looks again whenever the cached list is empty or one of its renderers has been
         /// destroyed.
         /// </remarks>
-        private System.Collections.Generic.List<Renderer> GetRenderers()
+        private List<Renderer> GetRenderers()
         {
             if (_renderers == null || _renderers.Count == 0 || _renderers.Exists(x => x == null))
                 _renderers = FindRenderers();

@@ -92,7 +92,7 @@ namespace PelveZa
                 // The message pluralizes by count: 1 gives "Repaired 1 item", 3 gives "Repaired 3
                 // items".
                 if (TorviRexPlugin.AutoRepairShowMessage.Value)
-                    ((Character)player).Message(MessageHud.MessageType.Center,
+                    player.Message(MessageHud.MessageType.Center,
                         $"Repaired {repaired} item{(repaired == 1 ? "" : "s")}");
             }
             catch (Exception e)

@@ -38,18 +38,18 @@ namespace PelveZa
         /// <summary>
         /// The first of the sail renderers, if any.
         /// </summary>
-        protected override UnityEngine.Renderer FindRenderer()
+        protected override Renderer FindRenderer()
         {
-            List<UnityEngine.Renderer> all = FindRenderers();
+            List<Renderer> all = FindRenderers();
             // An empty list gives null, so callers must cope with a ship where no sail was found.
             return all.Count > 0 ? all[0] : null;
         }
 
         /// <summary>Everything that gets the sail image: every mesh renderer whose name contains "sail".</summary>
-        protected override List<UnityEngine.Renderer> FindRenderers()
+        protected override List<Renderer> FindRenderers()
         {
-            List<UnityEngine.Renderer> sails = new List<UnityEngine.Renderer>();
-            foreach (UnityEngine.Renderer r in GetComponentsInChildren<UnityEngine.Renderer>(true))
+            List<Renderer> sails = new List<Renderer>();
+            foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
             {
                 // Only mesh and skinned mesh renderers count; particle, line or other renderers
                 // are skipped even when their names contain "sail".
@@ -59,20 +59,20 @@ namespace PelveZa
                 if (r.name.IndexOf("sail", StringComparison.OrdinalIgnoreCase) >= 0) sails.Add(r);
             }
 
-            List<UnityEngine.Renderer> chosen = sails;
+            List<Renderer> chosen = sails;
 
             // Fallback for sails whose renderer isn't named "sail": take the
             // renderers under the ship's m_sailObject, skinned (cloth) meshes first.
             if (chosen.Count == 0 && _ship != null && _ship.m_sailObject != null)
             {
-                chosen = new List<UnityEngine.Renderer>();
-                foreach (UnityEngine.Renderer r in _ship.m_sailObject.GetComponentsInChildren<UnityEngine.Renderer>(true))
+                chosen = new List<Renderer>();
+                foreach (Renderer r in _ship.m_sailObject.GetComponentsInChildren<Renderer>(true))
                 {
                     if (r is SkinnedMeshRenderer) chosen.Add(r);
                 }
                 if (chosen.Count == 0)
                 {
-                    foreach (UnityEngine.Renderer r in _ship.m_sailObject.GetComponentsInChildren<UnityEngine.Renderer>(true))
+                    foreach (Renderer r in _ship.m_sailObject.GetComponentsInChildren<Renderer>(true))
                     {
                         if (r is MeshRenderer) chosen.Add(r);
                     }
@@ -89,7 +89,7 @@ namespace PelveZa
         /// Dumps the sail structure the first time a ship prefab is seen, so the
         /// sail image can be placed on other ships without guessing.
         /// </summary>
-        private void LogShipLayoutOnce(List<UnityEngine.Renderer> chosen)
+        private void LogShipLayoutOnce(List<Renderer> chosen)
         {
             string prefab = Utils.GetPrefabName(gameObject);
             // HashSet.Add returns false for a name already present, and that is what stops
@@ -100,7 +100,7 @@ namespace PelveZa
             try
             {
                 StringBuilder sb = new StringBuilder("Sail layout for " + prefab + ": using " + chosen.Count + " renderer(s).");
-                foreach (UnityEngine.Renderer r in GetComponentsInChildren<UnityEngine.Renderer>(true))
+                foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
                 {
                     if (!(r is MeshRenderer) && !(r is SkinnedMeshRenderer)) continue;
                     // Every mesh renderer is listed, with the chosen ones marked [sail], followed
@@ -171,7 +171,7 @@ namespace PelveZa
             return 0f;
         }
 
-        public new bool Interact(Humanoid user, bool hold, bool alt)
+        public bool Interact(Humanoid user, bool hold, bool alt)
         {
             // Hold-repeat calls are ignored, so one press opens at most one prompt.
             if (hold) return false;
