@@ -131,13 +131,13 @@ namespace PelveZa
 
         /// <summary>
         /// Tops up earlier partial stacks from later ones, walking items in their current order.
-        /// first maps a key to the latest stack of that key that still has room. Items whose max
+        /// targets maps a key to the latest stack of that key that still has room. Items whose max
         /// stack is 1 or less, and equipped items, are skipped. Example with max 50, stacks 30 then
         /// 40: 20 moves, giving 50 and 20, and the 20 stack becomes the new target.
         /// </summary>
         private static void MergeStacks(Inventory inv, List<ItemDrop.ItemData> items)
         {
-            var first = new Dictionary<string, ItemDrop.ItemData>();
+            var targets = new Dictionary<string, ItemDrop.ItemData>();
             var emptied = new List<ItemDrop.ItemData>();
             foreach (var item in items)
             {
@@ -149,7 +149,7 @@ namespace PelveZa
                 // Stacks merge only when name, quality and world level all match.
                 var key = item.m_shared.m_name + "|" + item.m_quality + "|" + item.m_worldLevel;
                 ItemDrop.ItemData target;
-                if (first.TryGetValue(key, out target) && target.m_stack < max)
+                if (targets.TryGetValue(key, out target) && target.m_stack < max)
                 {
                     var moved = Math.Min(max - target.m_stack, item.m_stack);
                     target.m_stack += moved;
@@ -163,11 +163,11 @@ namespace PelveZa
                 // A full stack removes the key, so the next partial stack starts a new target.
                 if (item.m_stack < max)
                 {
-                    first[key] = item;
+                    targets[key] = item;
                 }
                 else
                 {
-                    first.Remove(key);
+                    targets.Remove(key);
                 }
             }
             // Removal waits until after the loop because items is being enumerated above, and

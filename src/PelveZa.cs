@@ -730,7 +730,7 @@ namespace PelveZa
                 }
                 catch (Exception e)
                 {
-                    TorviRexPlugin.LogOnce("containersource2", "Skipped a container while scanning: " + e.Message);
+                    TorviRexPlugin.LogOnce("containersource", "Skipped a container while scanning: " + e.Message);
                 }
             }
             // Nearest first.
