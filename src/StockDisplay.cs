@@ -51,8 +51,8 @@ namespace PelveZa
                 TMP_Text label = FindLabel(elementRoot);
 
                 // Two display modes:
-                //   LineBelowSlot - old behaviour: a second label under each vanilla slot (res_name_icon / res_amount)
-                //   InlineInSlot  - new: merge the count into the existing res_amount text, no new lines at all
+                //   LineBelowSlot - a second label under each vanilla slot (res_name_icon / res_amount)
+                //   InSlotNumber  - merge the count into the existing res_amount text, no new lines at all
                 bool useLabel = TorviRexPlugin.StockDisplay.Value == StockDisplayMode.LineBelowSlot;
 
                 // A label left over from line mode is hidden in inline mode, so the two displays
